@@ -105,14 +105,14 @@ internal sealed class MenuCard : MonoBehaviour
 
     /// <summary>What IxviVik saves in RAM on sounds right now: SoundAPI
     /// streaming, freed game sounds, and mod sounds from the copies that
-    /// stream or aren't loaded yet. Sounds are matched by name and length,
+    /// stay compressed or aren't loaded yet. Sounds are matched by name and length,
     /// so a different sound that happens to share a name isn't
     /// counted.</summary>
     private static long SavedNow()
     {
         long saved = SoundStreaming.StreamedSaving + GameSounds.SavedNow;
-        // Each entry's [0] is a sample count. A clip that isn't loaded counts [1] whole, and a
-        // streamed one counts [1] minus [2], never below zero.
+        // Each entry's [0] is a sample count. A clip that isn't loaded counts [1] whole, and one
+        // kept compressed in memory counts [1] minus [2], never below zero.
         if (AppDomain.CurrentDomain.GetData(SoundsKey)
             is not Dictionary<string, List<long[]>> sounds || sounds.Count == 0)
             return saved;
@@ -120,7 +120,7 @@ internal sealed class MenuCard : MonoBehaviour
         {
             // Only clips in these states count now. A lazy clip that has loaded by playing drops
             // out of the total.
-            bool stream = clip.loadType == AudioClipLoadType.Streaming
+            bool stream = clip.loadType == AudioClipLoadType.CompressedInMemory
                           && clip.loadState == AudioDataLoadState.Loaded;
             bool lazy = clip.loadType == AudioClipLoadType.DecompressOnLoad
                         && !clip.preloadAudioData

@@ -1,5 +1,6 @@
 using System;
 using System.Buffers.Binary;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -465,6 +466,85 @@ internal sealed class BundleFile : System.IDisposable
                 progress?.Invoke(block.Size);
             }
         }
+    }
+
+    /// Write a copy of this bundle whose unpacked data equals this bundle's,
+    /// but with the byte at each key of keep set to its value, and return what
+    /// Verify checks the copy against. A block without a change is copied as
+    /// stored; one with a change is unpacked, patched and packed again as LZ4.
+    /// An LZMA bundle's data is read in order and cut into LZ4 blocks of
+    /// CopyBlockSize. progress gets the unpacked bytes of each block written,
+    /// throttle the bytes written to the file.
+    public CopyCheck WriteCopy(string path, SortedDictionary<long, byte> keep, System.Action<long> progress, System.Action<long> throttle)
+    {
+        int count = HasLzma ? (int)((DataLength + CopyBlockSize - 1) / CopyBlockSize) : Blocks.Length;
+        Block[] blocks = new Block[count];
+        CopyCheck check = new CopyCheck { Fingerprints = new ulong[count], Passthrough = new bool[count] };
+        // The blocks info is written uncompressed and right after the header; 0x40 and 0x200 stay.
+        uint flags = Flags & ~(CompressionMask | InfoAtEnd);
+        using (IEnumerator<KeyValuePair<long, byte>> change = keep.GetEnumerator())
+        using (FileStream output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 65536))
+        {
+            // Written first with empty blocks to make room, and again once their sizes are known;
+            // the blocks info's length depends only on the number of blocks.
+            WriteHeader(output, flags, blocks, 0);
+            bool more = change.MoveNext();
+            byte[] buffer = null, packed = null;
+            long offset = 0;
+            for (int i = 0; i < count; i++)
+            {
+                int size = HasLzma ? (int)System.Math.Min(CopyBlockSize, DataLength - offset) : (int)Blocks[i].Size;
+                if (!HasLzma && !(more && change.Current.Key < offset + size))
+                {
+                    // Passed through byte for byte, and fingerprinted as stored.
+                    blocks[i] = Blocks[i];
+                    int stored = (int)blocks[i].StoredSize;
+                    if (buffer == null || buffer.Length < stored) buffer = new byte[System.Math.Max(stored, CopyBlockSize)];
+                    ReadFile(blocks[i].FileOffset, buffer, 0, stored);
+                    output.Write(buffer, 0, stored);
+                    check.Passthrough[i] = true;
+                    check.Fingerprints[i] = Fingerprint(buffer, stored);
+                }
+                else
+                {
+                    if (buffer == null || buffer.Length < size) buffer = new byte[System.Math.Max(size, CopyBlockSize)];
+                    Next(offset, buffer, size);
+                    // The keys come in order, so each block takes those that fall inside it.
+                    for (; more && change.Current.Key < offset + size; more = change.MoveNext())
+                        buffer[change.Current.Key - offset] = change.Current.Value;
+                    check.Fingerprints[i] = Fingerprint(buffer, size);
+                    if (packed == null || packed.Length < Lz4.MaxPackedSize(size)) packed = new byte[Lz4.MaxPackedSize(size)];
+                    int stored = Lz4.Encode(buffer, size, packed);
+                    output.Write(packed, 0, stored);
+                    ushort kept = HasLzma ? (ushort)0 : (ushort)(Blocks[i].Flags & ~0x3f);
+                    blocks[i] = new Block { Size = (uint)size, StoredSize = (uint)stored, Flags = (ushort)(kept | 2) };
+                }
+                progress?.Invoke(size);
+                throttle?.Invoke(blocks[i].StoredSize);
+                offset += size;
+            }
+            output.Position = 0;
+            WriteHeader(output, flags, blocks, output.Length);
+        }
+        return check;
+    }
+
+    /// The header and the uncompressed blocks info of a copy, padded as the
+    /// constructor reads them.
+    private void WriteHeader(Stream output, uint flags, Block[] blocks, long total)
+    {
+        byte[] info = BlocksInfo(blocks);
+        PutCString(output, "UnityFS");
+        PutU32(output, Version);
+        PutCString(output, UnityVersion);
+        PutCString(output, UnityRevision);
+        PutI64(output, total);
+        PutU32(output, (uint)info.Length);
+        PutU32(output, (uint)info.Length);
+        PutU32(output, flags);
+        if (Version >= 7) PadTo16(output);
+        output.Write(info, 0, info.Length);
+        if (Padding) PadTo16(output);
     }
 
     private static ulong Fingerprint(byte[] data, int count)
