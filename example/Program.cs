@@ -58,7 +58,8 @@ while ((line = Console.ReadLine()) != null)
                 break;
             case "load":
                 string path = Path.Combine(game, word[1]);
-                AssetBundle bundle = word.Length > 2 ? AssetBundle.LoadFromFile(path, uint.Parse(word[2])) : AssetBundle.LoadFromFile(path);
+                AssetBundle bundle = word.Length > 3 ? AssetBundle.LoadFromFile(path, uint.Parse(word[2]), ulong.Parse(word[3]))
+                    : word.Length > 2 ? AssetBundle.LoadFromFile(path, uint.Parse(word[2])) : AssetBundle.LoadFromFile(path);
                 Console.WriteLine(bundle == null ? "couldn't open " + path : $"opened {bundle.path} as {bundle.name}");
                 break;
             case "unload":
