@@ -90,7 +90,8 @@ namespace IxviVik
             using BinaryReader reader = new(file, Encoding.ASCII);
             if (type == AudioType.WAV)
             {
-                if (new string(reader.ReadChars(4)) != "RIFF" || reader.ReadInt32() < 0 || new string(reader.ReadChars(4)) != "WAVE")
+                byte[] riff = reader.ReadBytes(12);
+                if (riff.Length < 12 || Encoding.ASCII.GetString(riff, 0, 4) != "RIFF" || Encoding.ASCII.GetString(riff, 8, 4) != "WAVE")
                 {
                     return false;
                 }

@@ -56,9 +56,21 @@ public class QuickJobs
     public void Job7_LongSoundApiSoundsStream()
     {
         using Game game = new Game().WithSoundPack();
+        // 11 s of 8-bit mono WAV at 8000 Hz.
+        using (BinaryWriter wav = new(File.Create(Path.Combine(game.Root, "BepInEx", "plugins", "ExamplePack", "sounds", "LongWave.wav"))))
+        {
+            wav.Write(Encoding.ASCII.GetBytes("RIFF"));
+            wav.Write(36 + 88000);
+            wav.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+            foreach (int field in new[] { 16, 1 | 1 << 16, 8000, 8000, 1 | 8 << 16 }) wav.Write(field);
+            wav.Write(Encoding.ASCII.GetBytes("data"));
+            wav.Write(88000);
+            wav.Write(new byte[88000]);
+        }
         string log = game.Run("clips", "scene MainMenu", "wait 2", "screen");
 
         Assert.Contains("clip ExampleMusic: Streaming", log);
+        Assert.Contains("clip LongWave: Streaming", log);
         Assert.Contains("clip ExampleBeep: DecompressOnLoad", log);
         Assert.Contains("Saving about 5 MB of RAM on sounds right now.", log);
 
