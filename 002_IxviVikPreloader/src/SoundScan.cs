@@ -26,8 +26,8 @@ internal sealed class Sound
     public bool Preload;
 
     /// Positions in the bundle's unpacked data of m_LoadType's low byte, of
-    /// m_PreloadAudioData and of m_LoadInBackground. Only a bundle's sounds
-    /// have them.
+    /// m_PreloadAudioData and of m_LoadInBackground (in a file of its own,
+    /// positions in that file).
     public long LoadTypeAt, PreloadAt, BackgroundAt;
 }
 
