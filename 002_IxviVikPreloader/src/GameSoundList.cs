@@ -29,7 +29,7 @@ internal static class GameSoundList
         }
         // Runs in the background at low priority so start-up is not held up. As a background
         // thread it does not keep the process alive.
-        new Thread(() => Scan(log)) { IsBackground = true, Priority = ThreadPriority.BelowNormal, Name = "IxviVik game sounds" }.Start();
+        new Thread(() => Scan(log)) { IsBackground = true, Priority = System.Threading.ThreadPriority.BelowNormal, Name = "IxviVik game sounds" }.Start();
     }
 
     private static void Scan(ManualLogSource log)

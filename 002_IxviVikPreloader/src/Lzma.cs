@@ -204,10 +204,10 @@ internal sealed class Lzma
             }
 
             // A distance must reach only bytes already written and still in the window.
-            // uint.MaxValue is the end marker, so the target shrinks to the current position.
+            // uint.MaxValue is the end marker, which stops the decoding at the current position.
             if (rep0 >= at || rep0 >= _window.Length)
             {
-                if (rep0 == uint.MaxValue) { target = at; break; } // end-of-stream marker
+                if (rep0 == uint.MaxValue) break; // end-of-stream marker
                 throw new InvalidDataException("bad LZMA distance");
             }
             var n = Math.Min((long)length, _size - at);

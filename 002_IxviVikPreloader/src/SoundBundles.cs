@@ -362,7 +362,7 @@ namespace IxviVik.Preloader
                     }
                     if (Interlocked.Decrement(ref running) == 0) Finish(progress);
                 })
-                {IsBackground = true, Priority = ThreadPriority.BelowNormal, Name = "IxviVik sound bundles"}.Start();
+                {IsBackground = true, Priority = System.Threading.ThreadPriority.BelowNormal, Name = "IxviVik sound bundles"}.Start();
             }
         }
 

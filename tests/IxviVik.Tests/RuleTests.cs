@@ -100,6 +100,18 @@ public class FormatRules
     }
 
     [Fact]
+    public void LzmaEndMarkerBeforeTheDeclaredSizeIsAnError()
+    {
+        // Properties, then "abcabcabcabc" and the end marker.
+        byte[] packed = { 93, 0, 16, 0, 0, 0, 48, 152, 136, 167, 235, 98, 129, 163, 255, 255, 97, 100, 0, 0 };
+        Assert.Equal("abcabcabcabc", Encoding.ASCII.GetString(Lzma.DecodeArray(packed, packed.Length, 12)));
+        MemoryStream output = new();
+        Lzma lzma = new(new MemoryStream(packed), packed.Length, output.Write, 20, null);
+        Assert.Equal("LZMA data ended early", Assert.Throws<InvalidDataException>(() => lzma.DecodeTo(20)).Message);
+        Assert.Equal(12, output.Length);
+    }
+
+    [Fact]
     public void SoundScanReadsRealBundlesAndThePlayerFile()
     {
         using (BundleFile lzma = new(Path.Combine(Game.Bundles, "bodalicious")))
