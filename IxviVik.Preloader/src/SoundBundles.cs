@@ -220,10 +220,10 @@ namespace IxviVik.Preloader
             SceneManager.sceneLoaded += OnSceneLoaded;
             // More than one scene loaded is taken to mean a moon is up, which pauses the workers.
             SceneManager.sceneUnloaded += scene => { _moonLoaded = SceneManager.sceneCount > 1; if (scene.name == "MainMenu") _inMenu = false; };
-            // Slot 3 is JobsTotal and slot 5 is State. State 1 means waiting for the menu, 2
-            // working, 3 paused while a moon is loaded, 4 finished.
-            Stats[3] = Jobs.Count;
-            Stats[5] = Jobs.Count > 0 ? 1 : 0;
+            // State 1 means waiting for the menu, 2 working, 3 paused while a moon is loaded, 4
+            // finished.
+            Stats[JobsTotal] = Jobs.Count;
+            Stats[State] = Jobs.Count > 0 ? 1 : 0;
             if (Jobs.Count > 0)
                 _log.LogInfo("Sound bundles: " + Jobs.Count + " new or changed bundles (" + (Jobs.Sum(j => j.Size) >> 20) + " MB) get checked in the background once the main menu is up");
         }
@@ -298,10 +298,10 @@ namespace IxviVik.Preloader
             if (_menuReached || scene.name != "MainMenu") return;
             _menuReached = true;
             lock (Lock)
-                _log.LogInfo("Sound bundles: " + Stats[0] + " bundles loaded from copies: " +
-                             Stats[1] + " long sounds kept compressed, " + (Stats[2] >> 20) +
-                             " MB less RAM once they have all loaded, and " + Stats[10] +
-                             " short sounds that load when they first play, " + (Stats[11] >> 20) + " MB less until they do");
+                _log.LogInfo("Sound bundles: " + Stats[LoadedCopies] + " bundles loaded from copies: " +
+                             Stats[LoadedSounds] + " long sounds kept compressed, " + (Stats[LoadedSaving] >> 20) +
+                             " MB less RAM once they have all loaded, and " + Stats[LoadedShort] +
+                             " short sounds that load when they first play, " + (Stats[LoadedShortSaving] >> 20) + " MB less until they do");
             // One-shot timer: 5000 ms delay, -1 for no repeat.
             if (Jobs.Count > 0) _startTimer = new Timer(_ => StartWorkers(), null, 5000, -1); // let the main menu and its bundles go first
         }
@@ -317,11 +317,11 @@ namespace IxviVik.Preloader
                                    .ThenByDescending(j => j.Size).ToList();
             var queue = new ConcurrentQueue<Job>(jobs);
             var progress = new Progress(jobs.Sum(j => j.Size));
-            Stats[5] = 2;
+            Stats[State] = 2;
             _clock = new Timer(_ =>
             {
-                Stats[6] = progress.SecondsLeft();
-                Stats[9] = progress.Permille();
+                Stats[SecondsLeft] = progress.SecondsLeft();
+                Stats[Permille] = progress.Permille();
             }, null, 1000, 1000);
             // Counts live workers; the one that takes it to zero calls Finish, so Finish runs
             // exactly once.
@@ -336,14 +336,14 @@ namespace IxviVik.Preloader
                         // All workers wait while a moon is loaded; all but the first also wait outside the main menu.
                         if (_moonLoaded || worker > 0 && !_inMenu)
                         {
-                            if (_moonLoaded) Stats[5] = 3;
+                            if (_moonLoaded) Stats[State] = 3;
                             Thread.Sleep(500);
                             continue;
                         }
                         Job job;
                         // Another worker can take the last job between the IsEmpty check and here.
                         if (!queue.TryDequeue(out job)) break;
-                        Stats[5] = 2;
+                        Stats[State] = 2;
                         Entry done = Process(job, progress);
                         progress.Finished();
                         // Tries counts failures. After the third, Record gets null and adds
@@ -358,7 +358,7 @@ namespace IxviVik.Preloader
                             continue;
                         }
                         Record(job, done);
-                        Interlocked.Increment(ref Stats[4]);
+                        Interlocked.Increment(ref Stats[JobsDone]);
                     }
                     if (Interlocked.Decrement(ref running) == 0) Finish(progress);
                 })
@@ -372,11 +372,11 @@ namespace IxviVik.Preloader
         private static void Finish(Progress progress)
         {
             _clock?.Dispose();
-            Stats[6] = 0;
-            Stats[9] = 1000;
-            Stats[5] = 4;
-            _log.LogInfo("Sound bundles: checked " + Stats[3] + " bundles in the background in " + progress.Seconds.ToString("F0") +
-                         " s; copies of " + Stats[7] + " change their sounds (" + (Stats[8] >> 20) +
+            Stats[SecondsLeft] = 0;
+            Stats[Permille] = 1000;
+            Stats[State] = 4;
+            _log.LogInfo("Sound bundles: checked " + Stats[JobsTotal] + " bundles in the background in " + progress.Seconds.ToString("F0") +
+                         " s; copies of " + Stats[MadeCopies] + " change their sounds (" + (Stats[MadeSaving] >> 20) +
                          " MB less than unpacked, counted over all of them, though a game only loads some at a time). Moons use them when they load, the rest from the next start");
         }
 
@@ -396,8 +396,8 @@ namespace IxviVik.Preloader
                 Entries[job.Key] = result;
                 if (result.Copy != null)
                 {
-                    Stats[7]++;
-                    Stats[8] += result.Saving + result.ShortSaving;
+                    Stats[MadeCopies]++;
+                    Stats[MadeSaving] += result.Saving + result.ShortSaving;
                 }
             }
             if (obsolete != null) TryDelete(Path.Combine(_dir, obsolete));
@@ -437,7 +437,7 @@ namespace IxviVik.Preloader
                     // Each kept sound adds the positions of the fields it changes and the value
                     // each gets; the sorted keys give them in position order.
                     var keep = new SortedDictionary<long, byte>();
-                    var count = new List<Sound>();
+                    var changed = new List<Sound>();
                     foreach (var sound in sounds)
                     {
                         if (sound.Seconds >= _shortest)
@@ -459,7 +459,7 @@ namespace IxviVik.Preloader
                             entry.ShortSaving += sound.Unpacked;
                         }
                         else continue;
-                        count.Add(sound);
+                        changed.Add(sound);
                     }
                     // A bundle with no long sounds gets a copy only once its short sounds save at
                     // least 1 MB: 0.6 MB of short sounds gives an entry without a copy, which is
@@ -469,7 +469,7 @@ namespace IxviVik.Preloader
                     // of data needs over 2.3 GB free.
                     if (!HasRoomFor(file.DataLength)) throw new IOException("not enough free disk space");
                     entry.Copy = Path.Combine(Id(job.Key), Path.GetFileName(job.Path));
-                    entry.Changed = string.Join("|", count.Select(s => Clean(s.Name) + "~" + s.Samples + "~" + s.Unpacked + "~" + s.Compressed));
+                    entry.Changed = string.Join("|", changed.Select(s => Clean(s.Name) + "~" + s.Samples + "~" + s.Unpacked + "~" + s.Compressed));
                     string dest = Path.Combine(_dir, entry.Copy);
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     temp = dest + ".tmp";
@@ -495,7 +495,7 @@ namespace IxviVik.Preloader
                 if (parses || job.Tries >= 2)
                     _log.LogWarning("Sound bundles: " + Path.GetFileName(job.Path) + " keeps its sounds as they are" +
                                     (parses ? "" : " for now") + ": " + e.Message);
-                return parses ? new Entry {Size = job.Size, Time = job.Time, Error = e.Message} : (Entry)null;
+                return parses ? new Entry {Size = job.Size, Time = job.Time, Error = e.Message} : null;
             }
             finally
             {
@@ -574,11 +574,11 @@ namespace IxviVik.Preloader
                 path = copy;
                 lock (Lock)
                 {
-                    Stats[0]++;
-                    Stats[1] += entry.Sounds;
-                    Stats[2] += entry.Saving;
-                    Stats[10] += entry.Short;
-                    Stats[11] += entry.ShortSaving;
+                    Stats[LoadedCopies]++;
+                    Stats[LoadedSounds] += entry.Sounds;
+                    Stats[LoadedSaving] += entry.Saving;
+                    Stats[LoadedShort] += entry.Short;
+                    Stats[LoadedShortSaving] += entry.ShortSaving;
                     if (entry.Short > 0)
                     {
                         List<string> keys;
@@ -592,13 +592,13 @@ namespace IxviVik.Preloader
                     {
                         long samples;
                         var p = c.Split('~');
-                        long at, was;
+                        long unpacked, compressed;
                         // The pieces are name, sample count, unpacked size and compressed size, as
                         // Process writes them; one that doesn't parse is skipped.
-                        if (p.Length != 4 || !long.TryParse(p[1], out samples) || !long.TryParse(p[2], out at) || !long.TryParse(p[3], out was)) continue;
+                        if (p.Length != 4 || !long.TryParse(p[1], out samples) || !long.TryParse(p[2], out unpacked) || !long.TryParse(p[3], out compressed)) continue;
                         List<long[]> list;
                         if (!LoadedSoundSizes.TryGetValue(p[0], out list)) LoadedSoundSizes[p[0]] = list = new List<long[]>();
-                        if (!list.Exists(s => s[0] == samples)) list.Add(new[] {samples, at, was});
+                        if (!list.Exists(s => s[0] == samples)) list.Add(new[] {samples, unpacked, compressed});
                         if (entry.Short > 0 && !string.IsNullOrEmpty(entry.Name))
                         {
                             List<string> names;
