@@ -2,16 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Threading;
-using IxviVik.Preloader;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using Mono.Cecil;
-using Mono.Cecil.Cil;
-using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace IxviVik.Preloader;
 
@@ -61,8 +55,8 @@ internal static class GameSoundList
                     {
                         // Each name keeps its distinct Samples values, while count and bytes
                         // include every sound, duplicates too.
-                        if (!sounds.TryGetValue(sound.Name, out List<long> at)) sounds[sound.Name] = at = new List<long>();
-                        if (!at.Contains(sound.Samples)) at.Add(sound.Samples);
+                        if (!sounds.TryGetValue(sound.Name, out List<long> lengths)) sounds[sound.Name] = lengths = new List<long>();
+                        if (!lengths.Contains(sound.Samples)) lengths.Add(sound.Samples);
                         bytes += sound.Unpacked;
                         count++;
                     }

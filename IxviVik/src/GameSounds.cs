@@ -70,9 +70,9 @@ namespace IxviVik
             {
                 FindSoundApi();
             }
-            MethodInfo speed = AccessTools.Method(typeof(AudioSource), nameof(AudioSource.PlayOneShot), new Type[] { typeof(AudioClip), typeof(float) });
+            MethodInfo playOneShot = AccessTools.Method(typeof(AudioSource), nameof(AudioSource.PlayOneShot), new Type[] { typeof(AudioClip), typeof(float) });
             // The prefix returns void, so it only records the call and never skips the original.
-            harmony.Patch(speed, prefix: new HarmonyMethod(typeof(GameSounds), nameof(NoteOneShot)) { priority = 800 });
+            harmony.Patch(playOneShot, prefix: new HarmonyMethod(typeof(GameSounds), nameof(NoteOneShot)) { priority = 800 });
             if (free)
             {
                 SceneManager.sceneLoaded += (Scene scene, LoadSceneMode _) => Free(scene.name);
@@ -247,9 +247,9 @@ namespace IxviVik
                     }
                 }
                 Dictionary<string, List<long[]>> changed = AppDomain.CurrentDomain.GetData(ChangedSoundsKey) as Dictionary<string, List<long[]>>;
-                Dictionary<string, List<string>> banks = AppDomain.CurrentDomain.GetData(ShortBundlesKey) as Dictionary<string, List<string>>;
-                HashSet<string> already = AppDomain.CurrentDomain.GetData(UnloadedBundlesKey) as HashSet<string>;
-                if (changed != null && banks != null && banks.Count > 0)
+                Dictionary<string, List<string>> shortBundles = AppDomain.CurrentDomain.GetData(ShortBundlesKey) as Dictionary<string, List<string>>;
+                HashSet<string> unloadedBundles = AppDomain.CurrentDomain.GetData(UnloadedBundlesKey) as HashSet<string>;
+                if (changed != null && shortBundles != null && shortBundles.Count > 0)
                 {
                     // Bundle names are compared without regard to case.
                     HashSet<string> loaded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -273,16 +273,16 @@ namespace IxviVik
                         {
                             continue;
                         }
-                        if (!banks.TryGetValue(clip.name, out List<string> tiles) || tiles.Count == 0)
+                        if (!shortBundles.TryGetValue(clip.name, out List<string> bundleNames) || bundleNames.Count == 0)
                         {
                             continue;
                         }
                         bool everyLoaded = true;
-                        foreach (string tile in tiles)
+                        foreach (string bundleName in bundleNames)
                         {
                             // A clip qualifies only if every bundle listed for its name is loaded
                             // and none is in the unloaded-bundles set.
-                            if (!loaded.Contains(tile) || (already != null && already.Contains(tile)))
+                            if (!loaded.Contains(bundleName) || (unloadedBundles != null && unloadedBundles.Contains(bundleName)))
                             {
                                 everyLoaded = false;
                                 break;
