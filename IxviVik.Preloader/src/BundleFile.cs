@@ -102,7 +102,7 @@ internal sealed class BundleFile : System.IDisposable
             // them, so the revision decides which bit is tested.
             bool newFlags = UsesNewFlags(UnityRevision);
             if ((Flags & OldWebPlugin) != 0
-                || ((int)Flags & (newFlags ? (int)NewEncryption : (int)OldEncryption)) != 0)
+                || (Flags & (newFlags ? NewEncryption : OldEncryption)) != 0)
                 throw new InvalidDataException("encrypted bundle");
             // Old revisions never get padding, since their 0x200 has already thrown as encryption.
             Padding = newFlags && (Flags & NewPadding) != 0;
@@ -134,7 +134,7 @@ internal sealed class BundleFile : System.IDisposable
                 throw new InvalidDataException("bad header");
             byte[] packed = new byte[(int)compressedInfoSize];
             ReadFile(infoPosition, packed, 0, packed.Length);
-            byte[] meta = Unpack(packed, (int)compressedInfoSize, (int)Flags & (int)CompressionMask, (int)infoSize);
+            byte[] meta = Unpack(packed, (int)compressedInfoSize, (int)(Flags & CompressionMask), (int)infoSize);
 
             int q = 16;  /// the unpacked data's hash, then the blocks
             int count = I32(meta, ref q);
@@ -280,7 +280,7 @@ internal sealed class BundleFile : System.IDisposable
         if (_producedTo < _prefixLength)
         {
             int toPrefix = (int)System.Math.Min(count, _prefixLength - _producedTo);
-            Marshal.Copy(data, index, (System.IntPtr)(((System.IntPtr)_prefix).ToInt64() + _producedTo), toPrefix);
+            Marshal.Copy(data, index, (System.IntPtr)(_prefix + _producedTo), toPrefix);
             _producedTo += toPrefix;
             index += toPrefix;
             count -= toPrefix;
@@ -319,7 +319,7 @@ internal sealed class BundleFile : System.IDisposable
         // stop here.
         if (offset + count > _prefixLength)
             throw new System.InvalidOperationException("read past the unpacked part");
-        Marshal.Copy((System.IntPtr)(((System.IntPtr)_prefix).ToInt64() + offset), buffer, index, count);
+        Marshal.Copy((System.IntPtr)(_prefix + offset), buffer, index, count);
     }
 
     /// Copy count bytes of the data at offset into the start of buffer. For an
@@ -336,7 +336,7 @@ internal sealed class BundleFile : System.IDisposable
         if (offset < _prefixLength)
         {
             int inPrefix = (int)System.Math.Min(count, _prefixLength - offset);
-            Marshal.Copy((System.IntPtr)(((System.IntPtr)_prefix).ToInt64() + offset), buffer, 0, inPrefix);
+            Marshal.Copy((System.IntPtr)(_prefix + offset), buffer, 0, inPrefix);
             done = inPrefix;
             offset += inPrefix;
             count -= inPrefix;
@@ -516,7 +516,7 @@ internal sealed class BundleFile : System.IDisposable
                     if (packed == null || packed.Length < Lz4.MaxPackedSize(size)) packed = new byte[Lz4.MaxPackedSize(size)];
                     int stored = Lz4.Encode(buffer, size, packed);
                     output.Write(packed, 0, stored);
-                    ushort kept = HasLzma ? (ushort)0 : (ushort)(Blocks[i].Flags & ~0x3f);
+                    ushort kept = HasLzma ? (ushort)0 : (ushort)(Blocks[i].Flags & ~CompressionMask);
                     blocks[i] = new Block { Size = (uint)size, StoredSize = (uint)stored, Flags = (ushort)(kept | 2) };
                 }
                 progress?.Invoke(size);
