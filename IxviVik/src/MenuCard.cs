@@ -128,10 +128,10 @@ internal sealed class MenuCard : MonoBehaviour
             if (!stream && !lazy) continue;
             if (!sounds.TryGetValue(clip.name, out List<long[]> entries)) continue;
             // A tolerance of 2 samples; the first entry within it wins.
-            long[] done = entries.FirstOrDefault(e => Math.Abs(e[0] - clip.samples) <= 2);
-            if (done == null) continue;   // a different clip that shares the name
-            if (stream) saved += Math.Max(0, done[1] - done[2]);
-            else saved += done[1];
+            long[] entry = entries.FirstOrDefault(e => Math.Abs(e[0] - clip.samples) <= 2);
+            if (entry == null) continue;   // a different clip that shares the name
+            if (stream) saved += Math.Max(0, entry[1] - entry[2]);
+            else saved += entry[1];
         }
         return saved;
     }
@@ -229,7 +229,7 @@ internal sealed class MenuCard : MonoBehaviour
         _header.pivot = new Vector2(0.5f, 1f);
 
         _title = Text("Title", panel, font, Color.black, 24, FontStyles.Bold);
-        _body = Text("Body", panel, font, TextOrange, Pad);
+        _body = Text("Body", panel, font, TextOrange, 18);
         _foot = Text("Tagline", panel, font, new Color(TextOrange.r, TextOrange.g, TextOrange.b, 0.6f), 15, FontStyles.Italic);
         _title.text = "> IXVIVIK";
 
@@ -335,8 +335,8 @@ internal sealed class MenuCard : MonoBehaviour
         // The header's height runs to 6 units below the title's bottom.
         float y = Place(_title, width, 6) + 6;
         _header.sizeDelta = new Vector2(0, y);
-        // Shown (12) doubles here as the gap between the header and the body.
-        y = Place(_body, width, y + Shown);
+        // A gap of 12 units between the header and the body.
+        y = Place(_body, width, y + 12);
         _barTrack.gameObject.SetActive(working);
         if (working)
         {
